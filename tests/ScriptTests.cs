@@ -208,10 +208,15 @@ public class MovingDreadsScriptTests : HostTests
     }
 
     [Fact]
-    public void JumpWhileAimingKeepsTheHelper()
+    public void JumpWhileFallingOrAimingKeepsTheHelper()
     {
         Release(Keys.F5, Keys.Right);
         Ped helper = Helper();
+
+        Player.IsFalling = true;
+        Press(Control.Jump);
+        Assert.Same(helper, Helper());
+        Player.IsFalling = false;
 
         Press(Control.Aim);
         Press(Control.Jump);
@@ -285,6 +290,12 @@ public class MovingDreadsScriptFTests : HostTests
     {
         Release(Keys.F6, Keys.T, Keys.Y);
         Ped first = Helper();
+
+        // No respawn while the player is still in the air.
+        Player.IsJumping = true;
+        Press(Control.Jump);
+        Assert.Same(first, Helper());
+        Player.IsJumping = false;
 
         Press(Control.Jump);
         Ped second = Helper();
