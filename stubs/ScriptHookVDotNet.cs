@@ -172,6 +172,12 @@ namespace GTA
             return unchecked((int)hash);
         }
 
+        // Host side: the player takes over another ped, as on a character switch.
+        public static void SwitchCharacter(Ped character)
+        {
+            Player = new Player(character);
+        }
+
         // Host side: a control pressed or released in the current frame.
         public static void PressControl(Control control)
         {
@@ -216,6 +222,9 @@ namespace GTA
             get { return peds.Values; }
         }
 
+        // Host side: models left out of the game files.
+        public static HashSet<string> MissingModels { get; } = new HashSet<string>();
+
         public static Ped CreatePed(string model, Vector3 position)
         {
             Ped ped = new Ped(nextHandle++, model);
@@ -229,6 +238,7 @@ namespace GTA
         {
             peds.Clear();
             nextHandle = 1;
+            MissingModels.Clear();
             Function.Unload();
             Game.EndFrame();
             UI.Notifications.Clear();
@@ -358,7 +368,7 @@ namespace GTA.Native
 
                     return null;
                 case Hash.IS_MODEL_IN_CDIMAGE:
-                    return true;
+                    return !World.MissingModels.Any(m => Game.GenerateHash(m) == Convert.ToInt32(args[0]));
                 case Hash.REQUEST_MODEL:
                     loadedModels.Add(Convert.ToInt32(args[0]));
                     return null;

@@ -115,6 +115,35 @@ public class MovingDreadsScriptTests : HostTests
     }
 
     [Fact]
+    public void HairRowWithTheModelMissingSpawnsNoHelper()
+    {
+        World.MissingModels.Add("cs_sese_1");
+        Release(Keys.F5, Keys.Right);
+        Assert.Null(Helper());
+        Assert.StartsWith("~r~Hair :     ← ON →", UI.Subtitle);
+
+        Press(Control.Jump);
+        Assert.Null(Helper());
+    }
+
+    [Fact]
+    public void HairRowAfterACharacterSwitchDeletesTheOldHelper()
+    {
+        SetComponent(Player, 2, 4, 0);
+        Release(Keys.F5, Keys.Right);
+        Ped first = Player;
+        Ped helper = Helper();
+
+        Game.SwitchCharacter(World.CreatePed("player_two", first.Position));
+        Release(Keys.Left);
+        Assert.False(helper.Exists());
+        Assert.Equal(4, Drawable(first, 2));
+
+        Release(Keys.Right);
+        Assert.Equal(Player.Handle, World.Peds.Single(p => p.Model == "cs_sese_1").AttachedTo);
+    }
+
+    [Fact]
     public void RowsMoveOnlyWhileTheHairIsOnAndWrap()
     {
         // Down with the hair off stays on the hair row, so Right switches the hair on.
@@ -190,6 +219,13 @@ public class MovingDreadsScriptTests : HostTests
         AssertHair(0, 1);
         Assert.Equal(shown + 1, UI.Notifications.Count);
         Assert.Equal("~r~You're not wearing a hat!", UI.Notifications.Last());
+        Assert.Contains("← OFF →", UI.Subtitle);
+
+        // The next toggle shows the hat look it applies.
+        Player.PropIndex = 0;
+        Release(Keys.Right);
+        Assert.Contains("← ON →", UI.Subtitle);
+        AssertHair(1, 1);
     }
 
     [Fact]
@@ -268,6 +304,17 @@ public class MovingDreadsScriptFTests : HostTests
         Assert.Null(Helper());
         Assert.Equal(4, Drawable(Player, 2));
         Assert.Equal(2, Texture(Player, 0));
+    }
+
+    [Fact]
+    public void TWithTheModelMissingSpawnsNoDreads()
+    {
+        World.MissingModels.Add("cs_selritra_0");
+        Release(Keys.F6, Keys.T);
+        Assert.Null(Helper());
+
+        Press(Control.Jump);
+        Assert.Null(Helper());
     }
 
     [Fact]

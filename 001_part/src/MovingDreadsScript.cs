@@ -121,7 +121,7 @@ public class MovingDreadsScript : Script
         {
             // The hat look only stays while the player really wears a prop in slot 0. Once it is
             // removed, ToggleHatMode reverts the helper and clears isHatActivated, so this check
-            // stops firing.
+            // stops firing, and the menu's hat row goes back to OFF.
             if (isHatActivated)
             {
                 if (currentPlayerHandle == Game.Player.Character.Handle)
@@ -134,6 +134,8 @@ public class MovingDreadsScript : Script
                     {
                         // Player is not wearing a hat
                         ToggleHatMode();
+                        hatIndex = 0;
+                        hatHUD = hatHUDArray[hatIndex];
                         UI.Notify("~r~You're not wearing a hat!");
                     }
                 }
@@ -382,25 +384,22 @@ public class MovingDreadsScript : Script
             originalHaircut = Function.Call<int>(Hash.GET_PED_DRAWABLE_VARIATION, Game.Player.Character.Handle, 2);
             SpawnPed();
             isPedSpawnedBool = true;
-            lastSpawnedPedHandle = spawnedPed.Handle;
+            lastSpawnedPedHandle = spawnedPed?.Handle ?? -1;
             currentPlayerHandle = Game.Player.Character.Handle;
         }
         else
         {
-            // The helper is deleted and the hair restored only if the helper still exists, is the
-            // one last spawned, and the player character is unchanged. Otherwise isDreadsOn still
-            // goes false, but nothing is removed.
+            // The helper is deleted and the hair restored only if the helper still exists and is
+            // the one last spawned. The hair goes back on the character it was saved from, even
+            // after a character change.
             if (spawnedPed != null && spawnedPed.Exists() && lastSpawnedPedHandle == spawnedPed.Handle)
             {
-                if (currentPlayerHandle == Game.Player.Character.Handle)
-                {
-                    spawnedPed.Delete();
-                    isPedSpawnedBool = false;
+                spawnedPed.Delete();
+                isPedSpawnedBool = false;
 
-                    if (originalHaircut != -1)
-                    {
-                        Function.Call(Hash.SET_PED_COMPONENT_VARIATION, Game.Player.Character.Handle, 2, originalHaircut, 0, 2);
-                    }
+                if (originalHaircut != -1)
+                {
+                    Function.Call(Hash.SET_PED_COMPONENT_VARIATION, currentPlayerHandle, 2, originalHaircut, 0, 2);
                 }
             }
         }
@@ -419,19 +418,19 @@ public class MovingDreadsScript : Script
         if (isDreadsOn)
         {
             // The old helper is deleted first, so two never exist at once.
-            spawnedPed.Delete();
+            spawnedPed?.Delete();
             lastDeletionTime = DateTime.UtcNow;
             // Yields one frame between the delete and the new spawn.
             Script.Wait(1);
             SpawnPed();
-            lastSpawnedPedHandle = spawnedPed.Handle;
+            lastSpawnedPedHandle = spawnedPed?.Handle ?? -1;
         }
     }
 
     private void SpawnPed()
     {
-        // Nothing is spawned if the model is not in the game files. The caller still reads
-        // spawnedPed.Handle afterwards.
+        // Nothing is spawned if the model is not in the game files; spawnedPed then stays as it
+        // was, null before the first spawn.
         if (Function.Call<bool>(Hash.IS_MODEL_IN_CDIMAGE, Game.GenerateHash(currentType)))
         {
             Function.Call(Hash.REQUEST_MODEL, Game.GenerateHash(currentType));

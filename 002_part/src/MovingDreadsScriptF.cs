@@ -55,27 +55,24 @@ public class MovingDreadsScriptF : Script
                 originalOverlay = Function.Call<int>(Hash.GET_PED_TEXTURE_VARIATION, Game.Player.Character.Handle, 0);
                 SpawnPed("cs_selritra_0");
                 isPedSpawnedBool = true;
-                lastSpawnedPedHandle = spawnedPed.Handle;
+                lastSpawnedPedHandle = spawnedPed?.Handle ?? -1;
                 currentPlayerHandle = Game.Player.Character.Handle;
             }
             else if (isDreadsSpawned == false)
             {
-                // Deletes only the ped this script last spawned, and only while the same character
-                // is being played; otherwise the ped and the changed hair are left in place.
+                // Deletes only the ped this script last spawned; the look goes back on the
+                // character it was saved from, even after a character change.
                 if (spawnedPed != null && spawnedPed.Exists() && lastSpawnedPedHandle == spawnedPed.Handle)
                 {
-                    if (currentPlayerHandle == Game.Player.Character.Handle)
-                    {
-                        spawnedPed.Delete();
-                        isPedSpawnedBool = false;
+                    spawnedPed.Delete();
+                    isPedSpawnedBool = false;
 
-                        // -1 means nothing was ever saved; it is the value before the first T
-                        // press.
-                        if (originalHaircut != -1)
-                        {
-                            Function.Call(Hash.SET_PED_COMPONENT_VARIATION, Game.Player.Character.Handle, 2, originalHaircut, 0, 2);
-                            Function.Call(Hash.SET_PED_COMPONENT_VARIATION, Game.Player.Character.Handle, 0, 0, originalOverlay, 2);
-                        }
+                    // -1 means nothing was ever saved; it is the value before the first T
+                    // press.
+                    if (originalHaircut != -1)
+                    {
+                        Function.Call(Hash.SET_PED_COMPONENT_VARIATION, currentPlayerHandle, 2, originalHaircut, 0, 2);
+                        Function.Call(Hash.SET_PED_COMPONENT_VARIATION, currentPlayerHandle, 0, 0, originalOverlay, 2);
                     }
                 }
             }
@@ -154,13 +151,13 @@ public class MovingDreadsScriptF : Script
         {
             // Deletes before spawning, so only one hair ped is tracked in spawnedPed; SpawnPed
             // overwrites the field without deleting the old one.
-            spawnedPed.Delete();
+            spawnedPed?.Delete();
             lastDeletionTime = DateTime.UtcNow;
 
             Script.Wait(1);
 
             SpawnPed("cs_selritra_0");
-            lastSpawnedPedHandle = spawnedPed.Handle;
+            lastSpawnedPedHandle = spawnedPed?.Handle ?? -1;
         }
     }
 
