@@ -41,7 +41,7 @@ public class MovingDreadsScript : Script
     /// Used by MenuLeft as the index to wrap to from 0, so it must equal typeArray.Length - 1 (here
     /// 3 - 1 = 2).
     /// </summary>
-    private int TotalNumberOfTypes = 2;
+    private int lastTypeIndex = 2;
     private string typeHUD = "Dreads";
     private string[] typeHUDArray = { "Dreads", "Twists", "Braids" };
 
@@ -51,7 +51,7 @@ public class MovingDreadsScript : Script
     /// <summary>
     /// Used by MenuLeft as the wrap target from 0, so it must equal colorArray.Length - 1.
     /// </summary>
-    private int TotalNumberOfColors = 2;
+    private int lastColorIndex = 2;
     private string colorHUD = "Black";
     private string[] colorHUDArray = { "Black", "Brown", "Blonde" };
 
@@ -303,7 +303,7 @@ public class MovingDreadsScript : Script
             if (typeIndex == 0)
             {
                 // Wraps backward from 0 to the last type, for example 0 -> 2.
-                typeIndex = TotalNumberOfTypes;
+                typeIndex = lastTypeIndex;
             }
             else
             {
@@ -337,7 +337,7 @@ public class MovingDreadsScript : Script
         {
             if (colorIndex == 0)
             {
-                colorIndex = TotalNumberOfColors;
+                colorIndex = lastColorIndex;
             }
             else
             {
