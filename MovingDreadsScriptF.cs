@@ -9,7 +9,7 @@ public class MovingDreadsScriptF : Script
     private Ped spawnedPed;
     private bool isPedSpawnedBool = false;
     private int originalHaircut = -1;
-    private int originalOverlay = -1;
+    private int originalFaceTexture = -1;
     private bool isScriptActivated = false;
     private bool isDreadsSpawned = false;
     private bool isBlondeActivated = false;
@@ -52,7 +52,7 @@ public class MovingDreadsScriptF : Script
                 // Saved before SpawnPed changes component 2 and component 0, so switching off can
                 // put back the character's own look.
                 originalHaircut = Function.Call<int>(Hash.GET_PED_DRAWABLE_VARIATION, Game.Player.Character.Handle, 2);
-                originalOverlay = Function.Call<int>(Hash.GET_PED_TEXTURE_VARIATION, Game.Player.Character.Handle, 0);
+                originalFaceTexture = Function.Call<int>(Hash.GET_PED_TEXTURE_VARIATION, Game.Player.Character.Handle, 0);
                 SpawnPed("cs_selritra_0");
                 isPedSpawnedBool = true;
                 lastSpawnedPedHandle = spawnedPed?.Handle ?? -1;
@@ -72,7 +72,7 @@ public class MovingDreadsScriptF : Script
                     if (originalHaircut != -1)
                     {
                         Function.Call(Hash.SET_PED_COMPONENT_VARIATION, currentPlayerHandle, 2, originalHaircut, 0, 2);
-                        Function.Call(Hash.SET_PED_COMPONENT_VARIATION, currentPlayerHandle, 0, 0, originalOverlay, 2);
+                        Function.Call(Hash.SET_PED_COMPONENT_VARIATION, currentPlayerHandle, 0, 0, originalFaceTexture, 2);
                     }
                 }
             }
