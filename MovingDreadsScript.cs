@@ -408,9 +408,7 @@ public class MovingDreadsScript : Script
     private bool CanDeletePed()
     {
         // UtcNow is used so clock changes cannot shift the cooldown.
-        DateTime currentTime = DateTime.UtcNow;
-        TimeSpan elapsed = currentTime - lastDeletionTime;
-        return elapsed.TotalSeconds >= 1.5;
+        return (DateTime.UtcNow - lastDeletionTime).TotalSeconds >= 1.5;
     }
 
     private void DeleteAndRespawnPed()
@@ -482,7 +480,7 @@ public class MovingDreadsScript : Script
             Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, spawnedPed.Handle, 1);
             Function.Call(Hash.SET_PED_FLEE_ATTRIBUTES, spawnedPed.Handle, 0, 0);
             Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, spawnedPed.Handle, 17, 1);
-            Function.Call(unchecked((Hash)0x8EEDA153AD141BA4), spawnedPed.Handle, true);
+            Function.Call((Hash)0x8EEDA153AD141BA4, spawnedPed.Handle, true);
             Ped playerPed = Game.Player.Character;
             // Female freemode characters get femaleHair. Every other model gets maleHair.
             int hair = Function.Call<bool>(Hash.IS_PED_MODEL, playerPed.Handle, Game.GenerateHash("mp_f_freemode_01")) ? femaleHair : maleHair;
