@@ -235,10 +235,10 @@ public class MovingDreadsScriptF : Script
             // SpawnPed always creates the ped with its default textures, so a blonde choice is
             // reapplied here. ToggleHairColor flips the flag itself, so it is set back to true
             // afterwards.
-            if (isBlondeActivated == true) //blonde is activated before switching
+            if (isBlondeActivated == true)
             {
                 ToggleHairColor();
-                isBlondeActivated = true; //set isBlondeActivated to true agter switching
+                isBlondeActivated = true;
             }
         }
     }
@@ -278,22 +278,18 @@ public class MovingDreadsScriptF : Script
             isBlondeActivated = !isBlondeActivated;
 
             int hairColor = Function.Call<int>(Hash.GET_PED_TEXTURE_VARIATION, spawnedPed.Handle, 1);
-            int lightHairColor = Function.Call<int>(Hash.GET_PED_TEXTURE_VARIATION, spawnedPed.Handle, 3);
-            int darkerHairColor = Function.Call<int>(Hash.GET_PED_TEXTURE_VARIATION, spawnedPed.Handle, 5);
-            int palette = Function.Call<int>(Hash.GET_PED_TEXTURE_VARIATION, spawnedPed.Handle, 8);
 
             // Get the current haircut
             int currentHaircut = Function.Call<int>(Hash.GET_PED_DRAWABLE_VARIATION, spawnedPed.Handle, 1);
 
             // Determine which color to switch to
             int newHairColor = (hairColor != 0) ? 0 : 1; // Switch between 0 and 1
-            int newDarkerHairColor = newHairColor;
 
             // Ensure the haircut remains the same
             Function.Call(Hash.SET_PED_COMPONENT_VARIATION, spawnedPed.Handle, 1, currentHaircut, newHairColor, 2);
             Function.Call(Hash.SET_PED_COMPONENT_VARIATION, spawnedPed.Handle, 3, currentHaircut, newHairColor, 2);
-            Function.Call(Hash.SET_PED_COMPONENT_VARIATION, spawnedPed.Handle, 5, currentHaircut, newDarkerHairColor, 2);
-            Function.Call(Hash.SET_PED_COMPONENT_VARIATION, spawnedPed.Handle, 8, currentHaircut, newDarkerHairColor, 2);
+            Function.Call(Hash.SET_PED_COMPONENT_VARIATION, spawnedPed.Handle, 5, currentHaircut, newHairColor, 2);
+            Function.Call(Hash.SET_PED_COMPONENT_VARIATION, spawnedPed.Handle, 8, currentHaircut, newHairColor, 2);
         }
     }
 }
